@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace VellaTec {
  public static class Package {
   public const string Version = "2.2.0";
-  public const string AgentHash = "ba6a46acf0e3d8fc76143772e19fe56da52fc42a895eead6a037fe7723226f59";
+  public const string AgentHash = "01ee792577c9c4891e9e8ceb2ea1ff47d6f82910abe707979e1b348b976c21cb";
   public static string Destination { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"JalreLor"); } }
   /// <summary>
   /// Lowercase hex with no dashes, so 32 hash bytes give 64 characters in the same form as
