@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace VellaTec {
  public static class Package {
   public const string Version = "2.2.0";
-  public const string AgentHash = "01ee792577c9c4891e9e8ceb2ea1ff47d6f82910abe707979e1b348b976c21cb";
+  public const string AgentHash = "a9a9f2d9d6bb0aa1ced638856a8d25f26cfc649b74ccc197d5f6f7ddc2d5f643";
   public static string Destination { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"JalreLor"); } }
   /// <summary>
   /// Lowercase hex with no dashes, so 32 hash bytes give 64 characters in the same form as
@@ -42,7 +42,7 @@ namespace VellaTec {
     try{
      // Loopback health probe with a 3-second timeout and no proxy. Any failure, including
      // timeouts, becomes the "busy" error below, so an agent that does not answer is never killed.
-     HttpWebRequest request=(HttpWebRequest)WebRequest.Create("http://127.0.0.1:17465/health"); request.Timeout=3000; request.ReadWriteTimeout=3000; request.Proxy=null; request.Headers.Add("Origin","https://miletor.example");
+     HttpWebRequest request=(HttpWebRequest)WebRequest.Create("http://127.0.0.1:17465/health"); request.Timeout=3000; request.ReadWriteTimeout=3000; request.Proxy=null; request.Headers.Add("Origin","https://miletor.tr");
      // The body must name JalreLor and must not report "busy":true. Otherwise the empty
      // exception is caught and rethrown with the user message.
      using(WebResponse response=request.GetResponse()) using(StreamReader reader=new StreamReader(response.GetResponseStream())){ string body=reader.ReadToEnd(); if(!body.Contains("JalreLor") || body.Contains("\"busy\":true")) throw new Exception(); }

@@ -8,7 +8,7 @@ namespace JalreLor {
     public static class Rules {
         public const int Port = 17465, MaxBody = 18000000;
         public const string Version = "2.2.0";
-        public static bool OriginAllowed(string origin) { return origin == "https://shop.example" || origin == "https://www.shop.example"; }
+        public static bool OriginAllowed(string origin) { return origin == "https://miletor.tr" || origin == "https://www.miletor.tr"; }
         /// <summary>
         /// Only the exact loopback address with this port passes, not localhost or any other name.
         /// </summary>
