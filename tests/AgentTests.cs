@@ -124,4 +124,9 @@ public class AgentTests : IClassFixture<RunningAgent> {
         window.Invoke(new Action(window.Close)); Ui.Until(() => window.Visible ? null : ""); Assert.False(window.IsDisposed);
         Assert.Equal(0, Agent.Main(new string[0])); Ui.Until(() => window.Visible ? "" : null);
     }
+
+    [Fact] public void TrayPrinterCheckListsOnlyPhysicalPrinters() {
+        agent.Tray("Yazıcıları kontrol et"); string text = Ui.Answer("Miletor · Yazıcı kontrolü");
+        Assert.Contains("Kart_Yazici — Windows bağlantısı hazır", text); Assert.DoesNotContain("PDF", text);
+    }
 }

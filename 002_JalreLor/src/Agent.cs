@@ -46,7 +46,7 @@ namespace JalreLor
             background.Click += delegate { Hide(); };
             Controls.AddRange(new Control[]{title,detail,codeLabel,stateLabel,site,test,reset,background,report});
             tray = new NotifyIcon { Text="Miletor Yazdırma", Icon = SystemIcons.Application, Visible=true };
-            ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Bağlantı ekranını aç", null, delegate { Show(); Activate(); }); menu.Items.Add("Kapat", null, delegate { server.Stop(); tray.Visible=false; Application.Exit(); }); tray.ContextMenuStrip=menu; tray.DoubleClick += delegate { Show(); Activate(); };
+            ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Bağlantı ekranını aç", null, delegate { Show(); Activate(); }); menu.Items.Add("Yazıcıları kontrol et", null, delegate { ShowPrinters(); }); menu.Items.Add("Kapat", null, delegate { server.Stop(); tray.Visible=false; Application.Exit(); }); tray.ContextMenuStrip=menu; tray.DoubleClick += delegate { Show(); Activate(); };
             // Closing the window only hides it; the tray menu's Kapat is the way to exit.
             FormClosing += delegate(object s, FormClosingEventArgs e) { if (e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();} };
             Directory.CreateDirectory(folder);
