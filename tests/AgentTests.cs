@@ -82,11 +82,12 @@ public class AgentTests : IClassFixture<RunningAgent> {
         Assert.StartsWith("HTTP/1.1 403", Ui.Call("GET", "/printers", "Origin: http://miletor.tr\r\n"));
         Assert.StartsWith("HTTP/1.1 401", Ui.Call("GET", "/printers", Site));
         Assert.StartsWith("HTTP/1.1 401", Ui.Call("GET", "/printers", Site + "Authorization: Bearer wrong\r\n"));
-        object device = Ui.Field<object>(agent.Window, "deviceLock"); Thread holder = new Thread(() => { lock (device) Thread.Sleep(1500); }); holder.Start(); Thread.Sleep(200);
-        Assert.StartsWith("HTTP/1.1 409", Ui.Call("GET", "/printers", agent.Auth)); holder.Join();
-        List<TcpClient> idle = Enumerable.Range(0, 8).Select(i => new TcpClient("127.0.0.1", 17465)).ToList(); Thread.Sleep(300);
+        object device = Ui.Field<object>(agent.Window, "deviceLock"); ManualResetEvent held = new ManualResetEvent(false), release = new ManualResetEvent(false);
+        Thread holder = new Thread(() => { lock (device) { held.Set(); release.WaitOne(); } }); holder.Start(); held.WaitOne();
+        try { Assert.StartsWith("HTTP/1.1 409", Ui.Call("GET", "/printers", agent.Auth)); } finally { release.Set(); holder.Join(); }
+        Thread.Sleep(200); List<TcpClient> idle = Enumerable.Range(0, 8).Select(i => new TcpClient("127.0.0.1", 17465)).ToList();
         try { using (TcpClient extra = new TcpClient("127.0.0.1", 17465)) using (StreamReader reader = new StreamReader(extra.GetStream())) Assert.StartsWith("HTTP/1.1 503", reader.ReadToEnd()); }
-        finally { idle.ForEach(c => c.Close()); }
+        finally { idle.ForEach(c => c.Close()); Ui.Until(() => Ui.Call("GET", "/health").StartsWith("HTTP/1.1 200") ? "" : null); }
     }
 
     /// <summary>Jobs 8 and 9 up to the driver calls: every refusal that comes before winspool.</summary>
