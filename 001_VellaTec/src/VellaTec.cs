@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace VellaTec {
  public static class Package {
   public const string Version = "2.2.0";
-  public const string AgentHash = "1ee0e4dd24468e191fbe2ead149f4a5879fb070d0d23f9b2f825e6bcf14348b7";
+  public const string AgentHash = "ba89e67248aa58db44b498ca1941523fbba2f2082cd7c86ab2f178133f320f18";
   public static string Destination { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"JalreLor"); } }
   /// <summary>
   /// Lowercase hex with no dashes, so 32 hash bytes give 64 characters in the same form as
