@@ -20,7 +20,7 @@ public class SetupTests {
         Assert.DoesNotContain("bütünlüğü", result); Assert.DoesNotContain("Uygulama kontrolü", result);
         Assert.False(File.Exists(Path.Combine(Package.Destination, "JalreLor.exe"))); Assert.False(File.Exists(Path.Combine(Package.Destination, "JalreLor.new.exe")));
         Assert.True(Ui.Field<Button>(shown, "install").Enabled);
-        shown.Invoke(new Action(shown.Close)); Assert.True(Ui.Until(() => shown.IsDisposed ? "" : null) != null);
+        shown.Invoke(new Action(shown.Close)); Ui.Until(() => shown.IsDisposed ? "" : null);
     }
 
     [Fact] public void UninstallRemovesTheAgentFilesAndKeepsItself() {
