@@ -13,6 +13,7 @@ using Xunit;
 
 /// <summary>The agent as Main starts it, on an STA thread with its message loop, its data under a new XDG_DATA_HOME.</summary>
 public sealed class RunningAgent : IDisposable {
+    public const string Site = "Origin: https://miletor.tr\r\n";
     public const string JobId = "6f9619ff-8b86-d011-b42d-00c04fc964ff", JobBody = "{\"jobId\":\"" + JobId + "\"}";
     public readonly string Folder, StartState; public readonly Agent Window; readonly Thread thread; int exit = -1;
     public RunningAgent() {
@@ -24,7 +25,7 @@ public sealed class RunningAgent : IDisposable {
         Window = (Agent)Ui.Window("Miletor Yazdırma · 2.2");
         Label code = Ui.Field<Label>(Window, "codeLabel"); StartState = Ui.Until(() => code.Text == "Bağlantı kontrol ediliyor" ? null : code.Text);
     }
-    public string Auth { get { return "Origin: https://miletor.tr\r\nAuthorization: Bearer " + Ui.Field<string>(Window, "token") + "\r\n"; } }
+    public string Auth { get { return Site + "Authorization: Bearer " + Ui.Field<string>(Window, "token") + "\r\n"; } }
     public void Tray(string item) { ToolStripItem entry = Ui.Field<NotifyIcon>(Window, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item); Window.BeginInvoke(new Action(entry.PerformClick)); }
     /// <summary>Job 13: the tray's Kapat stops the server and ends Main with 0.</summary>
     public void Dispose() {
@@ -35,7 +36,7 @@ public sealed class RunningAgent : IDisposable {
 }
 
 public class AgentTests : IClassFixture<RunningAgent> {
-    const string Site = "Origin: https://miletor.tr\r\n";
+    const string Site = RunningAgent.Site;
     readonly RunningAgent agent;
     public AgentTests(RunningAgent agent) { this.agent = agent; }
 
@@ -60,7 +61,7 @@ public class AgentTests : IClassFixture<RunningAgent> {
         Assert.StartsWith("HTTP/1.1 409", Ui.Call("POST", "/connect", Site, "{}"));
         Ui.Click(Ui.Named(dialog, "İzin verme")); Assert.StartsWith("HTTP/1.1 403", await refused);
         var granted = System.Threading.Tasks.Task.Run(() => Ui.Call("POST", "/connect", Site, "{}"));
-        Ui.Click(Ui.Named(Ui.Until(() => Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Text == "Miletor bağlantı izni" && f != dialog)), "Miletor'ye izin ver"));
+        Ui.Click(Ui.Named(Ui.Window("Miletor bağlantı izni"), "Miletor'ye izin ver"));
         string token = (await granted).Split(new[] { "\"token\":\"" }, StringSplitOptions.None)[1].Split('"')[0];
         string auth = Site + "Authorization: Bearer " + token + "\r\n", printers = Ui.Call("GET", "/printers", auth);
         Assert.StartsWith("HTTP/1.1 200", printers); Assert.Contains("{\"name\":\"Kart_Yazici\"", printers); Assert.Contains("{\"kind\":1,\"name\":\"US Letter\",\"width\":21.59,\"height\":27.94}", printers); Assert.DoesNotContain("\"name\":\"PDF\"", printers);
