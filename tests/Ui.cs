@@ -28,7 +28,7 @@ static class Ui {
     public static Control Named(Control parent, string text) { return parent.Controls.Cast<Control>().First(c => c.Text == text); }
     public static void Click(Control control) { control.BeginInvoke(new Action(((Button)control).PerformClick)); }
     /// <summary>The text of the open message box with this caption, which is then answered with its button.</summary>
-    public static string Answer(string caption, int button = 0) { Form box = Window(caption); string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box); box.Invoke(new Action(Field<Button[]>(box, "buttons")[button].PerformClick)); return text; }
+    public static string Answer(string caption, int button = 0) { Form box = Window(caption); string text = Field<string>(box, "msgbox_text"); box.Invoke(new Action(Field<Button[]>(box, "buttons")[button].PerformClick)); return text; }
     public static string TempFolder() { string path = Path.Combine(Path.GetTempPath(), "miletor-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path; }
     /// <summary>A raw HTTP/1.1 exchange with the agent; the whole reply, status line first.</summary>
     public static string Call(string method, string path, string headers = "", string body = null) {
