@@ -19,7 +19,7 @@ namespace JalreLor {
                     // Transparent areas would turn black in a 24-bit bitmap, so the canvas starts
                     // white.
                     draw.Clear(Color.White);
-                    draw.DrawImageUnscaled(source, 0, 0);
+                    draw.DrawImage(source, 0, 0, source.Width, source.Height);
                 }
                 // DIB rows must be padded to a multiple of 4 bytes, e.g. width 5 gives 15 bytes,
                 // padded to 16.
