@@ -57,8 +57,8 @@ namespace VellaTec {
    string staged=Path.Combine(Destination,"JalreLor.new.exe"), live=Path.Combine(Destination,"JalreLor.exe"), backup=Path.Combine(Destination,"JalreLor.previous.exe"); File.WriteAllBytes(staged,agent);
    // The staged copy must pass --check within 20 seconds before anything live is touched. A
    // failure here leaves the running agent and the installed exe as they were.
-   Process check=Process.Start(new ProcessStartInfo(staged,"--check"){UseShellExecute=false,CreateNoWindow=true}); if(!check.WaitForExit(20000)){check.Kill();throw new Exception("Uygulama kontrolü zaman aşımına uğradı.");}
-   if(check.ExitCode!=0)throw new Exception("Uygulama kontrolü geçmedi. .NET Framework 4.8 ve Windows 10/11 gereklidir.");
+   using(Process check=Process.Start(new ProcessStartInfo(staged,"--check"){UseShellExecute=false,CreateNoWindow=true})){ if(!check.WaitForExit(20000)){check.Kill();throw new Exception("Uygulama kontrolü zaman aşımına uğradı.");}
+   if(check.ExitCode!=0)throw new Exception("Uygulama kontrolü geçmedi. .NET Framework 4.8 ve Windows 10/11 gereklidir."); }
    // The old agent is stopped only after the check passes. The backup is taken before the
    // overwrite so the catch block can restore it.
    StopAgent(); bool wasInstalled=File.Exists(live); if(wasInstalled) File.Copy(live,backup,true);
@@ -73,11 +73,11 @@ namespace VellaTec {
     }
     // The backup is removed only after the new agent has started. A start failure falls into the
     // rollback.
-    Process.Start(live); if(File.Exists(backup)) File.Delete(backup);
+    using(Process.Start(live)){} if(File.Exists(backup)) File.Delete(backup);
    }catch{
     // Rollback restores the previous exe and tries to restart it, or removes a freshly installed
     // one. The original exception is always rethrown.
-    if(wasInstalled && File.Exists(backup)){File.Copy(backup,live,true);try{Process.Start(live);}catch{}}
+    if(wasInstalled && File.Exists(backup)){File.Copy(backup,live,true);try{using(Process.Start(live)){}}catch{}}
     else if(!wasInstalled && File.Exists(live))File.Delete(live);
     throw;
    }
