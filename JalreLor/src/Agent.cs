@@ -19,7 +19,7 @@ namespace JalreLor
         private readonly object deviceLock = new object();
         private readonly object pairLock = new object();
         private readonly Dictionary<string, Job> jobs = new Dictionary<string, Job>();
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 18000000 };
+        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = Rules.MaxBody };
         private readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalreLor");
         private readonly Label codeLabel;
         private readonly Label stateLabel;
@@ -55,8 +55,8 @@ namespace JalreLor
             try { token = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(TokenPath), null, DataProtectionScope.CurrentUser)); } catch { token = Rules.RandomSecret(32); SaveToken(); }
             // The port is fixed. If Start fails, another process is assumed to hold it, and
             // startup aborts with that message.
-            LoadJobs(); server = new LoopbackServer(17465, HandleRequest, Record); try { server.Start(); } catch { tray.Visible=false; throw new Exception("Miletor bağlantı noktası kullanılıyor. Açık Miletor Yazdırma uygulamasını kontrol edin."); }
-            Record("Miletor 2.2.0 yerel bağlantı başlatıldı: 127.0.0.1:" + 17465);
+            LoadJobs(); server = new LoopbackServer(Rules.Port, HandleRequest, Record); try { server.Start(); } catch { tray.Visible=false; throw new Exception("Miletor bağlantı noktası kullanılıyor. Açık Miletor Yazdırma uygulamasını kontrol edin."); }
+            Record("Miletor 2.2.0 yerel bağlantı başlatıldı: 127.0.0.1:" + Rules.Port);
             stateLabel.Text = "Yerel bağlantı başlatıldı. Açılış testi yapılıyor…";
             // The check waits for Shown so a handle exists for BeginInvoke. It runs on a
             // background thread because the request can block for up to 2.5 seconds.
@@ -76,9 +76,9 @@ namespace JalreLor
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + 17465 + "/health");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Rules.Port + "/health");
                 request.Timeout = 2500; request.ReadWriteTimeout = 2500; request.Proxy = null; request.KeepAlive = false;
-                using (WebResponse response = request.GetResponse()) using (StreamReader reader = new StreamReader(response.GetResponseStream())) { string body = reader.ReadToEnd(); if (((HttpWebResponse)response).StatusCode != HttpStatusCode.OK || !body.Contains("JalreLor") || !body.Contains("2.2.0")) throw new Exception("Beklenen uygulama cevabı alınamadı."); }
+                using (WebResponse response = request.GetResponse()) using (StreamReader reader = new StreamReader(response.GetResponseStream())) { string body = reader.ReadToEnd(); if (((HttpWebResponse)response).StatusCode != HttpStatusCode.OK || !body.Contains("JalreLor") || !body.Contains(Rules.Version)) throw new Exception("Beklenen uygulama cevabı alınamadı."); }
                 return "Yerel bağlantı testi başarılı · 2.2.0\nMiletor sitesinde Bilgisayarı bağla düğmesine basın.";
             }
             catch (Exception error) { return "Yerel bağlantı testi başarısız.\n" + error.Message + "\nBaskı raporunu açıp sonucu kontrol edin."; }
@@ -185,7 +185,7 @@ namespace JalreLor
                 // the same as the serializer's MaxJsonLength. Transfer-Encoding is refused because
                 // bodies are only read by Content-Length. /health is also answered without an
                 // Origin header, which is what ConnectionCheck sends.
-                string method=request[0],path=request[1]; if(!Rules.HostAllowed(host)){Reply(stream,403,new{error="Yerel bağlantı adresi geçersiz."},origin);return;} int length=0; string contentLength; headers.TryGetValue("Content-Length",out contentLength); if(contentLength!=null){if(!int.TryParse(contentLength,out length)||length<0||length>18000000)throw new Exception("İstek boyutu geçersiz.");} if(headers.ContainsKey("Transfer-Encoding")) throw new Exception("Desteklenmeyen aktarım."); if(method=="GET"&&path=="/health"&&(string.IsNullOrEmpty(origin)||Rules.OriginAllowed(origin))){ReplyHealth(stream,origin);return;}
+                string method=request[0],path=request[1]; if(!Rules.HostAllowed(host)){Reply(stream,403,new{error="Yerel bağlantı adresi geçersiz."},origin);return;} int length=0; string contentLength; headers.TryGetValue("Content-Length",out contentLength); if(contentLength!=null){if(!int.TryParse(contentLength,out length)||length<0||length>Rules.MaxBody)throw new Exception("İstek boyutu geçersiz.");} if(headers.ContainsKey("Transfer-Encoding")) throw new Exception("Desteklenmeyen aktarım."); if(method=="GET"&&path=="/health"&&(string.IsNullOrEmpty(origin)||Rules.OriginAllowed(origin))){ReplyHealth(stream,origin);return;}
                 if(!Rules.OriginAllowed(origin)){Reply(stream,403,new{error="Yalnızca Miletor bağlantısı kabul edilir."},origin);return;}
                 if(method=="OPTIONS"){Reply(stream,200,new{ok=true},origin);return;}
                 IDictionary<string,object> data=new Dictionary<string,object>();
@@ -196,13 +196,13 @@ namespace JalreLor
                 // The compare-exchange allows only one approval dialog at a time; a second
                 // /connect gets 409 instead of stacking prompts. The token is read under pairLock
                 // so a concurrent ResetPair cannot swap it mid-reply.
-                if(method=="POST"&&path=="/connect"){if(Interlocked.CompareExchange(ref connectionPrompt,1,0)!=0){Reply(stream,409,new{error="Bilgisayardaki mevcut izin penceresini yanıtlayın."},origin);return;} bool approved; try{approved=GrantConnection(origin);}finally{Interlocked.Exchange(ref connectionPrompt,0);} if(!approved){Reply(stream,403,new{error="Miletor bağlantısına izin verilmedi."},origin);return;} lock(pairLock){Reply(stream,200,new{token=token,protocol=3,version="2.2.0"},origin);} Status("Miletor bağlandı. Yazıcıyı ve ölçüyü siteden seçin.");return;}
+                if(method=="POST"&&path=="/connect"){if(Interlocked.CompareExchange(ref connectionPrompt,1,0)!=0){Reply(stream,409,new{error="Bilgisayardaki mevcut izin penceresini yanıtlayın."},origin);return;} bool approved; try{approved=GrantConnection(origin);}finally{Interlocked.Exchange(ref connectionPrompt,0);} if(!approved){Reply(stream,403,new{error="Miletor bağlantısına izin verilmedi."},origin);return;} lock(pairLock){Reply(stream,200,new{token=token,protocol=3,version=Rules.Version},origin);} Status("Miletor bağlandı. Yazıcıyı ve ölçüyü siteden seçin.");return;}
                 if(method=="POST"&&path=="/pair"){Reply(stream,400,new{error="Artık eşleştirme kodu gerekmez. Miletor sayfasını yenileyip Bilgisayarı bağla düğmesini kullanın."},origin);return;}
                 // Every route below this line needs the current token. Because the comparison is
                 // made under pairLock, a reset makes older browser grants stop working at once.
                 string header; headers.TryGetValue("Authorization",out header); lock(pairLock){if(!Rules.Same(header,"Bearer "+token)){Reply(stream,401,new{error="Bilgisayarı Miletor ile eşleştirin."},origin);return;}}
                 if(method=="GET"&&path=="/printers") DeviceReply(stream,origin,Printers);
-                else if(method=="GET"&&path=="/diagnostics"){string reportPath=Path.Combine(folder,"print-report.txt");FileInfo reportInfo=new FileInfo(reportPath);string report=reportInfo.Exists&&reportInfo.Length<1000000?File.ReadAllText(reportPath):"Rapor uygulamadaki Baskı raporu düğmesinden açılabilir.";string jsonPath=Path.Combine(folder,"last-layout.json");string jobJson=File.Exists(jsonPath)?File.ReadAllText(jsonPath):string.Empty;Reply(stream,200,new{version="2.2.0",report=report,lastLayout=jobJson},origin);}
+                else if(method=="GET"&&path=="/diagnostics"){string reportPath=Path.Combine(folder,"print-report.txt");FileInfo reportInfo=new FileInfo(reportPath);string report=reportInfo.Exists&&reportInfo.Length<1000000?File.ReadAllText(reportPath):"Rapor uygulamadaki Baskı raporu düğmesinden açılabilir.";string jsonPath=Path.Combine(folder,"last-layout.json");string jobJson=File.Exists(jsonPath)?File.ReadAllText(jsonPath):string.Empty;Reply(stream,200,new{version=Rules.Version,report=report,lastLayout=jobJson},origin);}
                 else if(method=="POST"&&path=="/configure") Reply(stream,400,new{error="Yazıcı ayarları artık otomatik uygulanır. Sitedeki yazdırma ekranını yenileyin."},origin);
                 else if(method=="POST"&&path=="/preview") DeviceReply(stream,origin,delegate{return Preview(data);});
                 else if(method=="POST"&&path=="/print") DeviceReply(stream,origin,delegate{return Print(data);});
@@ -227,7 +227,7 @@ namespace JalreLor
                 }
                 catch { }
             }
-            return new{printers=printers,protocol=3,version="2.2.0",codeFree=true};
+            return new{printers=printers,protocol=3,version=Rules.Version,codeFree=true};
         }
         private PrintDocument Document(string printer)
         {
