@@ -23,7 +23,7 @@ public sealed class RunningAgent : IDisposable {
         File.WriteAllText(Path.Combine(Folder, "job-ledger.json"), new JavaScriptSerializer().Serialize(new Dictionary<string, Job> { { JobId, new Job { fingerprint = fingerprint, status = "sending" } } }));
         thread = Ui.Sta(() => exit = Agent.Main(new string[0]));
         Window = (Agent)Ui.Window("Miletor Yazdırma · 2.2");
-        Label code = Ui.Field<Label>(Window, "codeLabel"); StartState = Ui.Until(() => code.Text == "Bağlantı kontrol ediliyor" ? null : code.Text);
+        Label connection = Ui.Field<Label>(Window, "connectionLabel"); StartState = Ui.Until(() => connection.Text == "Bağlantı kontrol ediliyor" ? null : connection.Text);
     }
     public string Auth { get { return Site + "Authorization: Bearer " + Ui.Field<string>(Window, "token") + "\r\n"; } }
     public void Tray(string item) { ToolStripItem entry = Ui.Field<NotifyIcon>(Window, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item); Window.BeginInvoke(new Action(entry.PerformClick)); }

@@ -21,7 +21,7 @@ namespace JalreLor
         private readonly Dictionary<string, Job> jobs = new Dictionary<string, Job>();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = Rules.MaxBody };
         private readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalreLor");
-        private readonly Label codeLabel;
+        private readonly Label connectionLabel;
         private readonly Label stateLabel;
         private readonly NotifyIcon tray;
         private LoopbackServer server;
@@ -33,7 +33,7 @@ namespace JalreLor
             Text = "Miletor Yazdırma · 2.2"; ClientSize = new Size(540, 390); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 10F); BackColor = Color.White;
             Label title = new Label { Text = "Miletor Yazdırma", AutoSize = true, Location = new Point(24,22), Font = new Font("Segoe UI",20,FontStyle.Bold), ForeColor = Color.SeaGreen };
             Label detail = new Label { Text = "Yazıcınızı ve ölçüyü Miletor'de seçin.\nBu uygulama arka planda baskı bağlantısını sağlar.", Size = new Size(490,52), Location = new Point(24,76) };
-            codeLabel = new Label { Text = "Bağlantı kontrol ediliyor", AutoSize = true, Location = new Point(24,140), Font = new Font("Segoe UI",14,FontStyle.Bold), ForeColor=Color.SeaGreen };
+            connectionLabel = new Label { Text = "Bağlantı kontrol ediliyor", AutoSize = true, Location = new Point(24,140), Font = new Font("Segoe UI",14,FontStyle.Bold), ForeColor=Color.SeaGreen };
             stateLabel = new Label { Size = new Size(490,65), Location = new Point(24,180) };
             Button site = new Button { Text="Miletor'yi aç", Size=new Size(236,38), Location=new Point(24,252) }; site.Click += delegate { Process.Start("https://miletor.tr"); };
             Button test = new Button { Text="Bağlantıyı test et", Size=new Size(236,38), Location=new Point(278,252) };
@@ -44,7 +44,7 @@ namespace JalreLor
             reset.Click += delegate { if (MessageBox.Show("Kayıtlı tarayıcı bağlantıları kaldırılacak. Devam edilsin mi?", "Miletor", MessageBoxButtons.YesNo)==DialogResult.Yes) ResetPair(); };
             Button background = new Button { Text="Arka planda çalıştır", Size=new Size(165,36), Location=new Point(349,310) };
             background.Click += delegate { Hide(); };
-            Controls.AddRange(new Control[]{title,detail,codeLabel,stateLabel,site,test,reset,background,report});
+            Controls.AddRange(new Control[]{title,detail,connectionLabel,stateLabel,site,test,reset,background,report});
             tray = new NotifyIcon { Text="Miletor Yazdırma", Icon = SystemIcons.Application, Visible=true };
             ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Bağlantı ekranını aç", null, delegate { Show(); Activate(); }); menu.Items.Add("Yazıcıları kontrol et", null, delegate { ShowPrinters(); }); menu.Items.Add("Kapat", null, delegate { server.Stop(); tray.Visible=false; Application.Exit(); }); tray.ContextMenuStrip=menu; tray.DoubleClick += delegate { Show(); Activate(); };
             // Closing the window only hides it; the tray menu's Kapat is the way to exit.
@@ -70,7 +70,7 @@ namespace JalreLor
             if (IsDisposed || !IsHandleCreated) return;
             // Success is detected by the prefix of ConnectionCheck's success message; changing
             // that text breaks this check.
-            BeginInvoke(new Action(delegate { stateLabel.Text = result; bool ok = result.StartsWith("Yerel bağlantı testi başarılı"); codeLabel.Text = ok ? "Yerel bağlantı hazır" : "Yerel bağlantı yanıt vermiyor"; codeLabel.ForeColor = ok ? Color.SeaGreen : Color.Firebrick; }));
+            BeginInvoke(new Action(delegate { stateLabel.Text = result; bool ok = result.StartsWith("Yerel bağlantı testi başarılı"); connectionLabel.Text = ok ? "Yerel bağlantı hazır" : "Yerel bağlantı yanıt vermiyor"; connectionLabel.ForeColor = ok ? Color.SeaGreen : Color.Firebrick; }));
         }
         private string ConnectionCheck()
         {
@@ -88,7 +88,7 @@ namespace JalreLor
         /// A new token invalidates every browser that connected earlier; each must go through
         /// /connect again.
         /// </summary>
-        private void ResetPair() { lock (pairLock) { token = Rules.RandomSecret(32); SaveToken(); codeLabel.Text = "Bağlantı kontrol ediliyor"; stateLabel.Text = "Bağlantılar kaldırıldı. Sitede Bilgisayarı bağla düğmesine basın."; } }
+        private void ResetPair() { lock (pairLock) { token = Rules.RandomSecret(32); SaveToken(); connectionLabel.Text = "Bağlantı kontrol ediliyor"; stateLabel.Text = "Bağlantılar kaldırıldı. Sitede Bilgisayarı bağla düğmesine basın."; } }
         private void ShowPrinters()
         {
             try
@@ -200,9 +200,9 @@ namespace JalreLor
                 if(method=="POST"&&path=="/pair"){Reply(stream,400,new{error="Artık eşleştirme kodu gerekmez. Miletor sayfasını yenileyip Bilgisayarı bağla düğmesini kullanın."},origin);return;}
                 // Every route below this line needs the current token. Because the comparison is
                 // made under pairLock, a reset makes older browser grants stop working at once.
-                string header; headers.TryGetValue("Authorization",out header); lock(pairLock){if(!Rules.Same(header,"Bearer "+token)){Reply(stream,401,new{error="Bilgisayarı Miletor ile eşleştirin."},origin);return;}}
+                string authorization; headers.TryGetValue("Authorization",out authorization); lock(pairLock){if(!Rules.Same(authorization,"Bearer "+token)){Reply(stream,401,new{error="Bilgisayarı Miletor ile eşleştirin."},origin);return;}}
                 if(method=="GET"&&path=="/printers") DeviceReply(stream,origin,Printers);
-                else if(method=="GET"&&path=="/diagnostics"){string reportPath=Path.Combine(folder,"print-report.txt");FileInfo reportInfo=new FileInfo(reportPath);string report=reportInfo.Exists&&reportInfo.Length<1000000?File.ReadAllText(reportPath):"Rapor uygulamadaki Baskı raporu düğmesinden açılabilir.";string jsonPath=Path.Combine(folder,"last-layout.json");string jobJson=File.Exists(jsonPath)?File.ReadAllText(jsonPath):string.Empty;Reply(stream,200,new{version=Rules.Version,report=report,lastLayout=jobJson},origin);}
+                else if(method=="GET"&&path=="/diagnostics"){string reportPath=Path.Combine(folder,"print-report.txt");FileInfo reportInfo=new FileInfo(reportPath);string report=reportInfo.Exists&&reportInfo.Length<1000000?File.ReadAllText(reportPath):"Rapor uygulamadaki Baskı raporu düğmesinden açılabilir.";string layoutPath=Path.Combine(folder,"last-layout.json");string layout=File.Exists(layoutPath)?File.ReadAllText(layoutPath):string.Empty;Reply(stream,200,new{version=Rules.Version,report=report,lastLayout=layout},origin);}
                 else if(method=="POST"&&path=="/configure") Reply(stream,400,new{error="Yazıcı ayarları artık otomatik uygulanır. Sitedeki yazdırma ekranını yenileyin."},origin);
                 else if(method=="POST"&&path=="/preview") DeviceReply(stream,origin,delegate{return Preview(data);});
                 else if(method=="POST"&&path=="/print") DeviceReply(stream,origin,delegate{return Print(data);});
@@ -318,9 +318,9 @@ namespace JalreLor
                     DevicePage narrow=DevicePage.FromCaps(2835,5197,118,118,2599,4961,600,600);narrow.CheckSize(12,22);Layout layout=narrow.Fit(11,21,.8,false);if(Math.Abs(layout.width-11)>.0001||Math.Abs(layout.height-13.75)>.0001||Math.Abs(layout.x-.50075)>.01)return 1;
                     bool refused=false;try{DevicePage wide=DevicePage.FromCaps(4961,7016,118,118,4725,6780,600,600);wide.CheckSize(12,22);}catch{refused=true;} if(!refused)return 1;
                     DevicePage centerFeed=DevicePage.FromCaps(4961,7016,118,118,4725,6780,600,600);centerFeed.mode="center-feed";PrintPlan centered=PrintPlan.Build(centerFeed,12,22,11,21,.8,false);if(Math.Abs(centered.offsetX-(centerFeed.width-12)/2)>.000001||Math.Abs(centered.layout.x-.5)>.000001||Math.Abs(centered.layout.y-4.125)>.000001)return 1;bool unreachable=false;try{PrintPlan.Build(centerFeed,30,22,11,21,.8,false);}catch{unreachable=true;}if(!unreachable)return 1;
-                    DevicePage long4x14=new DevicePage{width=16,height=99,printableX=.3,printableY=.3,printableWidth=15.4,printableHeight=98.4,dpiX=600,dpiY=600};
-                    if(!DriverPaper.Accept(long4x14,99,16,false)||long4x14.rotation!=90)return 1;
-                    PrintPlan longPlan=PrintPlan.Build(long4x14,99,16,98,15,99.0/16.0,false);
+                    DevicePage longPage=new DevicePage{width=16,height=99,printableX=.3,printableY=.3,printableWidth=15.4,printableHeight=98.4,dpiX=600,dpiY=600};
+                    if(!DriverPaper.Accept(longPage,99,16,false)||longPage.rotation!=90)return 1;
+                    PrintPlan longPlan=PrintPlan.Build(longPage,99,16,98,15,99.0/16.0,false);
                     if(longPlan.Destination()[0].X<=longPlan.Destination()[2].X)return 1;
                     if(PaperForms.Name(12,22)!=PaperForms.Name(22,12))return 1;
                     Dictionary<string,object> numbers=new Dictionary<string,object>();numbers["width"]=12.5;if(Rules.Number(numbers,"width",1,120)!=12.5)return 1;bool rejected=false;try{numbers["width"]=-1;Rules.Number(numbers,"width",1,120);}catch{rejected=true;}if(!rejected)return 1;

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace VellaTec {
  public static class Package {
   public const string Version = "2.2.0";
-  public const string AgentHash = "c3c0b24420c8adcb5e5d261a55638e3901abc95e535d3a069caff9e2946931f8";
+  public const string AgentHash = "751c0d22b939199a8041501424aece7415956611c6e6d7ce50a7643b87e4fccd";
   public static string Destination { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"JalreLor"); } }
   /// <summary>
   /// Lowercase hex with no dashes, so 32 hash bytes give 64 characters in the same form as
