@@ -80,7 +80,6 @@ namespace JalreLor
                     size = new XY { x = (int)Math.Round(Math.Min(w, h) * 10000), y = (int)Math.Round(Math.Max(w, h) * 10000) },
                     area = new Rect { left = 0, top = 0, right = (int)Math.Round(Math.Min(w, h) * 10000), bottom = (int)Math.Round(Math.Max(w, h) * 10000) } };
                 IntPtr adminHandle = IntPtr.Zero;
-                IntPtr handle = printerHandle;
                 // Only the admin handle is closed here. The plain handle belongs to the outer
                 // finally, which also frees the GetForm buffer.
                 try
@@ -88,7 +87,7 @@ namespace JalreLor
                     // Asks for administer and use access. If that open fails, AddForm is tried on
                     // the plain handle instead.
                     Defaults defaults = new Defaults { desiredAccess = 0x00000004 | 0x00000008 };
-                    handle = OpenPrinterAdmin(printer, out adminHandle, ref defaults) ? adminHandle : printerHandle;
+                    IntPtr handle = OpenPrinterAdmin(printer, out adminHandle, ref defaults) ? adminHandle : printerHandle;
                     // The error code is read straight after AddForm, before another call can
                     // replace it. Code 5 is access denied.
                     bool added = AddForm(handle, 1, ref form); int error = Marshal.GetLastWin32Error();
